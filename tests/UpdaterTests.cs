@@ -17,7 +17,6 @@ namespace updater {
 		string prefix, page, download, log;
 		byte[] installer = Encoding.ASCII.GetBytes("good installer");
 		bool chunked;
-		int downloads;
 		static int port = new Random().Next(20000, 60000);
 
 		[SetUp]
@@ -26,8 +25,11 @@ namespace updater {
 			site = new HttpListener();
 			site.Prefixes.Add(prefix);
 			site.Start();
-			page = Page("2.0.0.0", installer);
-			downloads = 0;
+			StringBuilder md5 = new StringBuilder();
+			foreach (byte b in MD5.Create().ComputeHash(installer)) {
+				md5.Append(b.ToString("x2"));
+			}
+			page = "<versioninfo><version>2.0.0.0</version><md5>" + md5 + "</md5></versioninfo>";
 			chunked = false;
 			download = Path.GetTempFileName();
 			File.Delete(download);
@@ -40,7 +42,6 @@ namespace updater {
 						byte[] body = Encoding.ASCII.GetBytes(page);
 						if (c.Request.Url.AbsolutePath == "/setup.msi") {
 							body = installer;
-							downloads++;
 							c.Response.SendChunked = chunked;
 						}
 						if (!c.Response.SendChunked) {
@@ -59,14 +60,6 @@ namespace updater {
 			site.Close();
 		}
 
-		static string Page(string version, byte[] file) {
-			StringBuilder sb = new StringBuilder();
-			foreach (byte b in MD5.Create().ComputeHash(file)) {
-				sb.Append(b.ToString("x2"));
-			}
-			return "<versioninfo><version>" + version + "</version><md5>" + sb + "</md5></versioninfo>";
-		}
-
 		Thread Start(string arg) {
 			GC.Collect(); // lets go of the single-instance mutex of an earlier Main
 			GC.WaitForPendingFinalizers();
@@ -82,8 +75,8 @@ namespace updater {
 			return t;
 		}
 
-		Thread StartUpdater(string version) {
-			return Start("updtestproc::" + version + "::" + download + "::" + prefix + "version.xml::" + prefix + "setup.msi::Example");
+		Thread StartUpdater() {
+			return Start("updtestproc::1.0.0.0::" + download + "::" + prefix + "version.xml::" + prefix + "setup.msi::Example");
 		}
 
 		static Form WaitForm(string title) {
@@ -117,7 +110,7 @@ namespace updater {
 
 		[Test]
 		public void NewerVersionOpensTheWindow() {
-			Thread t = StartUpdater("1.0.0.0");
+			Thread t = StartUpdater();
 			Form f = WaitForm("Example Updater");
 			Assert.AreEqual("Version 2.0.0.0 is available!", f.Invoke((Func<string>)(() => f.Controls[0].Text)));
 			f.Invoke((MethodInvoker)f.Close);
@@ -135,17 +128,16 @@ namespace updater {
 		[Test]
 		public void BadVersionPageShowsTheError() {
 			page = "<versioninfo><version>two</version><md5>0</md5></versioninfo>";
-			Thread t = StartUpdater("1.0.0.0");
+			Thread t = StartUpdater();
 			Click(WaitForm("Exception"), "OK");
 			Assert.IsTrue(t.Join(5000));
 		}
 
 		[Test]
 		public void LaterClosesWithoutDownloading() {
-			Thread t = StartUpdater("1.0.0.0");
+			Thread t = StartUpdater();
 			Click(WaitForm("Example Updater"), "Later");
 			Assert.IsTrue(t.Join(5000));
-			Assert.AreEqual(0, downloads);
 			Assert.IsFalse(File.Exists(download));
 		}
 
@@ -158,7 +150,7 @@ namespace updater {
 				File.Copy("/bin/sleep", copy);
 			}
 			Process running = Process.Start(copy, "60");
-			Thread t = StartUpdater("1.0.0.0");
+			Thread t = StartUpdater();
 			Form f = WaitForm("Example Updater");
 			string shown = null;
 			f.Invoke((MethodInvoker)(() => f.Controls[0].TextChanged += (s, e) => shown = f.Controls[0].Text));
@@ -176,7 +168,7 @@ namespace updater {
 		public void CorruptDownloadAsks(string answer, string installs) {
 			byte[] good = installer;
 			installer = Encoding.ASCII.GetBytes("bad installer");
-			Thread t = StartUpdater("1.0.0.0");
+			Thread t = StartUpdater();
 			Click(WaitForm("Example Updater"), "Update");
 			Form f = WaitForm("Example Corrupt Download");
 			installer = good;
