@@ -15,7 +15,7 @@ namespace updater {
 	public class UpdaterTests {
 		HttpListener site;
 		string prefix, page, download, log;
-		byte[] installer = Encoding.ASCII.GetBytes("good installer");
+		byte[] installer;
 		bool chunked;
 		static int port = new Random().Next(20000, 60000);
 
@@ -25,6 +25,7 @@ namespace updater {
 			site = new HttpListener();
 			site.Prefixes.Add(prefix);
 			site.Start();
+			installer = Encoding.ASCII.GetBytes("good installer");
 			StringBuilder md5 = new StringBuilder();
 			foreach (byte b in MD5.Create().ComputeHash(installer)) {
 				md5.Append(b.ToString("x2"));
@@ -61,8 +62,13 @@ namespace updater {
 		}
 
 		Thread Start(string arg) {
-			GC.Collect(); // lets go of the single-instance mutex of an earlier Main
-			GC.WaitForPendingFinalizers();
+			// lets go of the single-instance mutex of an earlier Main
+			Mutex earlier;
+			for (int i = 0; i < 50 && Mutex.TryOpenExisting(@"Local\DallaTro{DE5DC827-FAF8-4935-9F98-8C1C5AB23350}", out earlier); i++, Thread.Sleep(100)) {
+				earlier.Close();
+				GC.Collect();
+				GC.WaitForPendingFinalizers();
+			}
 			Thread t = new Thread(() => {
 				// Mono's Windows Forms posts a background worker's completion to one static control's thread: make it this one.
 				Control c = new Control();
