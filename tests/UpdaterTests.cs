@@ -75,7 +75,8 @@ namespace updater {
 				c.CreateControl();
 				typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, c);
 				typeof(update).Assembly.EntryPoint.Invoke(null, new object[] { new string[] { arg } });
-			});
+			}, 64 << 20); // a stack too large to be kept for reuse: no later thread finds a stale reference to Main's mutex on it
+			t.IsBackground = true;
 			t.SetApartmentState(ApartmentState.STA);
 			t.Start();
 			return t;
