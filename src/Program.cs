@@ -31,6 +31,7 @@ namespace updater {
 					reader.ReadEndElement();
 					reader.ReadStartElement("md5");
 					string md5sum = reader.ReadString();
+					reader.Close();
 
 					Version newversion = new Version(lsversion);
 					Version oldversion = new Version(version);

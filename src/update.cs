@@ -62,8 +62,9 @@ namespace updater {
 			long fileSize = httpres.ContentLength;
 			if (fileSize == -1) {
 				backgroundWorker1.ReportProgress(progressBar.Maximum / 2);
-				WebClient client = new WebClient();
-				client.DownloadFile(sUrlToReadFileFrom, path);
+				using (WebClient client = new WebClient()) {
+					client.DownloadFile(sUrlToReadFileFrom, path);
+				}
 				backgroundWorker1.ReportProgress(progressBar.Maximum);
 				return;
 			} else {
@@ -94,6 +95,12 @@ namespace updater {
 			progressBar.Value = e.ProgressPercentage;
 		}
 		private void bg_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
+			if (e.Error != null) {
+				MessageBox.Show("Version " + NewVer + " could not be downloaded: " + e.Error.Message, productName + " Download Failed",
+					MessageBoxButtons.OK, MessageBoxIcon.Error);
+				Close();
+				return;
+			}
 			checkUpdate();
 		}
 

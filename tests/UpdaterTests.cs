@@ -169,6 +169,15 @@ namespace updater {
 			Assert.AreEqual(status, shown);
 		}
 
+		[Test]
+		public void FailedDownloadIsShownAndNothingInstalled() {
+			Thread t = Start("updtestproc::1.0.0.0::" + download + "::" + prefix + "version.xml::http://127.0.0.1:1/setup.msi::Example");
+			Click(WaitForm("Example Updater"), "Update");
+			Click(WaitForm("Example Download Failed"), "OK");
+			Assert.IsTrue(t.Join(5000));
+			Assert.AreEqual("", Installed());
+		}
+
 		[TestCase("Retry", "msiexec /i {0} (14 bytes)\n")]
 		[TestCase("Ignore", "msiexec /i {0} (13 bytes)\n")]
 		[TestCase("Abort", "")]
