@@ -8,14 +8,14 @@ namespace updater {
 	static class Program {
 		[STAThread]
 		static void Main(string[] args) {
-			bool otherinstance;
+			bool createdNew;
 			string mutexName = "DallaTro{DE5DC827-FAF8-4935-9F98-8C1C5AB23350}";
-			Mutex m = new Mutex(false, @"Local\" + mutexName, out otherinstance);
+			Mutex m = new Mutex(false, @"Local\" + mutexName, out createdNew);
 			string productName = String.Empty;
 			try {
 				string argstr = args[0];
 				string[] newargs = argstr.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
-				if (otherinstance == true && newargs.Length == 6) {
+				if (createdNew == true && newargs.Length == 6) {
 					string processName = newargs[0];
 					string version = newargs[1];
 					string downloadpath = newargs[2];
