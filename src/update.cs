@@ -53,7 +53,7 @@ namespace updater {
 		}
 
 		private void bg_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e) {
-			upstat SS = new upstat(updateStatus);
+			upstat setStatus = new upstat(updateStatus);
 			string path = downloadpath;
 			Uri url = new Uri(sUrlToReadFileFrom);
 			HttpWebRequest httpreq = (HttpWebRequest)HttpWebRequest.Create(url);
@@ -82,7 +82,7 @@ namespace updater {
 								double fperc = (d1 / d2);
 								int perc = (int)(fperc * 100);
 								backgroundWorker1.ReportProgress(perc);
-								StatusLabel.Invoke(SS, new object[] { d1, d2 });
+								StatusLabel.Invoke(setStatus, new object[] { d1, d2 });
 							}
 							streamLocal.Close();
 						}
