@@ -54,7 +54,6 @@ namespace updater {
 
 		private void bg_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e) {
 			upstat setStatus = new upstat(updateStatus);
-			string path = downloadpath;
 			Uri url = new Uri(sUrlToReadFileFrom);
 			HttpWebRequest httpreq = (HttpWebRequest)HttpWebRequest.Create(url);
 			HttpWebResponse httpres = (HttpWebResponse)httpreq.GetResponse();
@@ -63,7 +62,7 @@ namespace updater {
 			if (fileSize == -1) {
 				backgroundWorker1.ReportProgress(progressBar.Maximum / 2);
 				using (WebClient client = new WebClient()) {
-					client.DownloadFile(sUrlToReadFileFrom, path);
+					client.DownloadFile(sUrlToReadFileFrom, downloadpath);
 				}
 				backgroundWorker1.ReportProgress(progressBar.Maximum);
 				return;
@@ -71,7 +70,7 @@ namespace updater {
 				long Bytes = 0;
 				using (WebClient client = new WebClient()) {
 					using (Stream streamRemote = client.OpenRead(new Uri(sUrlToReadFileFrom))) {
-						using (Stream streamLocal = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None)) {
+						using (Stream streamLocal = new FileStream(downloadpath, FileMode.Create, FileAccess.Write, FileShare.None)) {
 							int bytesRead = 0;
 							byte[] buffer = new byte[fileSize];
 							while ((bytesRead = streamRemote.Read(buffer, 0, buffer.Length)) > 0) {
